@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace norveRio {
+	public class wParallel {
+		// 가급적 버퍼사이즈는 클린업되지 않는 공간확보를 위해 enumerator 로 하지말고 배열을 사용한다. 
+		// 또한 갯수를 알고있어 리스트에 넣을필요도 없다.
+		public static void forEach<TSource>(IEnumerable<TSource> source, int maxDegreeOfParallelism, Action<int, TSource> body, bool isBackground = false) {
+			int index = 0;
+			IEnumerator<TSource> sourceEnumerator = source.GetEnumerator();
+
+			List<Thread> threads = new List<Thread>(maxDegreeOfParallelism);
+			while (threads.Count < maxDegreeOfParallelism) {
+				int firstIndex;
+				TSource firstSource;
+				lock (sourceEnumerator) {
+					if (!sourceEnumerator.MoveNext()) {
+						break;
+					}
+
+					// Index is the item's position in the enumeration, not the thread that handles
+					// it.
+					firstIndex = index++;
+					firstSource = sourceEnumerator.Current;
+				}
+
+				Thread thread = new Thread(arg => {
+					Tuple<int, TSource> tuple = (Tuple<int, TSource>)arg;
+					int index2 = tuple.Item1;
+					TSource firstSource2 = tuple.Item2;
+					while (true) {
+						try {
+							body(index2, firstSource2);
+						} catch (Exception) { }
+
+						lock (sourceEnumerator) {
+							if (!sourceEnumerator.MoveNext()) {
+								break;
+							}
+
+							index2 = index++;
+							firstSource2 = sourceEnumerator.Current;
+						}
+					}
+				}) {
+					IsBackground = isBackground,
+					Name = $"wParallel{threads.Count + 1}"
+				};
+
+				thread.Start(Tuple.Create(firstIndex, firstSource));
+
+				threads.Add(thread);
+			}
+
+			foreach (Thread thread in threads) {
+				thread.Join();
+			}
+		}
+
+		/// <summary>
+		/// Hands out values from beginIndex on, but stops while index + 1 is below endIndex, so
+		/// endIndex - 1 is never passed to body.
+		/// </summary>
+		public static void forEach(int beginIndex, int endIndex, int maxDegreeOfParallelism, Action<int> body, bool isBackground = false) {
+			int index = beginIndex;
+			List<Thread> threads = new List<Thread>(maxDegreeOfParallelism);
+			while (threads.Count < maxDegreeOfParallelism) {
+				int firstValue;
+				lock (threads) {
+					// If beginIndex + 1 is already at or past endIndex this test never fires while
+					// index grows.
+					if (index + 1 == endIndex) {
+						break;
+					}
+
+					firstValue = index++;
+				}
+
+				Thread thread = new Thread(arg => {
+					int firstValue2 = (int)arg;
+					while (true) {
+						try {
+							body(firstValue2);
+						} catch (Exception) { }
+
+						lock (threads) {
+							if (index + 1 == endIndex) {
+								break;
+							}
+
+							firstValue2 = index++;
+						}
+					}
+				}) {
+					IsBackground = isBackground,
+					Name = $"wParallel{threads.Count + 1}"
+				};
+
+				thread.Start(firstValue);
+
+				threads.Add(thread);
+			}
+
+			foreach (Thread thread in threads) {
+				thread.Join();
+			}
+		}
+	}
+}
