@@ -102,9 +102,12 @@ namespace norveRio {
 			}
 		}
 		public bool listen(int port, Func<wSocketAsync4> acceptedSocketCreator, int acceptCount = 8, bool logException = true) {
+			return listen(new IPEndPoint(IPAddress.Any, port), acceptedSocketCreator, acceptCount, logException);
+		}
+		public bool listen(EndPoint endPoint, Func<wSocketAsync4> acceptedSocketCreator, int acceptCount = 8, bool logException = true) {
 			try {
 				socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-				socket.Bind(new IPEndPoint(IPAddress.Any, port));
+				socket.Bind(endPoint);
 				// int.MaxValue asks for the largest backlog the system allows.
 				socket.Listen(int.MaxValue);
 				SetHandleInformation(socket.Handle, HANDLE_FLAG_INHERIT, 0);
