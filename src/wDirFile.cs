@@ -29,13 +29,13 @@ namespace norveRio {
 				Directory.CreateDirectory(directoryPath);
 			}
 			catch (Exception ex) {
-				// HResult 0x800700B7 means the name already exists, so a file sitting at the
-				// folder path is deleted before retrying.
+				// HResult 0x800700B7 (0x11 under Mono) means the name already exists, so a file
+				// sitting at the folder path is deleted before retrying.
 				uint hResult = (uint)ex.HResult;
 				// These two codes mark the case where a parent on the path is a link that blocks
 				// creation; only then are reparse-point parents removed.
 				bool wine = hResult == 0x80070003 || hResult == 0x80071128;
-				if (hResult == 0x800700B7) deleteFile(directoryPath, true, false);
+				if (hResult == 0x800700B7 || hResult == 0x11) deleteFile(directoryPath, true, false);
 				// Walks each parent prefix up to a backslash and clears the first plain file
 				// found, so a file named like a parent folder stops blocking creation.
 				for (int i=0;i<directoryPath.Length;i++) {

@@ -36,8 +36,8 @@ namespace norveRio {
 		protected static extern Boolean SetHandleInformation(IntPtr hObject, UInt32 dwMask, UInt32 dwFlags);
 
 		/// <summary>
-		/// A null rootDirectory falls back to wStatic.baseDirectory; a trailing backslash is added
-		/// so the StartsWith containment checks compare whole directory names.
+		/// A null rootDirectory falls back to wStatic.baseDirectory; a trailing directory separator
+		/// is added so the StartsWith containment checks compare whole directory names.
 		/// </summary>
 		public wHttpShare3(byte[] udpPacketSign, int port, string rootDirectory = null) {
 			this.udpPacketSign = udpPacketSign;
@@ -47,8 +47,8 @@ namespace norveRio {
 				rootDirectory = wStatic.baseDirectory;
 			}
 
-			if (!rootDirectory.EndsWith("\\")) {
-				rootDirectory += "\\";
+			if (!rootDirectory.EndsWith(Path.DirectorySeparatorChar.ToString())) {
+				rootDirectory += Path.DirectorySeparatorChar;
 			}
 
 			this.rootDirectory = rootDirectory;
