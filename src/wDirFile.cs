@@ -97,14 +97,15 @@ namespace norveRio {
 			}
 			
 			try {
-				// RemoveDirectory reports failure by its return value, so this line throws
-				// nothing; the catch branches below are reached only if a call itself throws.
-				if (!RemoveDirectory(path)) Marshal.GetLastWin32Error();
+				// RemoveDirectory reports failure by its return value, which is thrown here so
+				// that the fallbacks below run.
+				if (!RemoveDirectory(path)) throw new Win32Exception(Marshal.GetLastWin32Error());
 			}
 			catch (Exception) {
 				try {
 					SetFileAttributes(path, (uint)(FileAttributes.Directory | FileAttributes.Archive));
 					if (RemoveDirectory(path) || Marshal.GetLastWin32Error() == 2) return;
+					throw new Win32Exception(Marshal.GetLastWin32Error());
 				}
 				catch (Exception) {
 					if (moveOnException) {
@@ -145,10 +146,8 @@ namespace norveRio {
 		public static void moveDirectory(string srcPath, string dstPath, bool moveOnException = true, int tryTimer = 15000) {
 			try {
 				var srcDir = new DirectoryInfo(srcPath);
-				// GetDirectories runs before the Exists check, so a missing source throws and the
-				// outer catch logs it rather than returning quietly.
-				var dirs = srcDir.GetDirectories();
 				if (!srcDir.Exists) return;
+				var dirs = srcDir.GetDirectories();
 				if (!Directory.Exists(dstPath)) {
 					Directory.CreateDirectory(dstPath);
 				}

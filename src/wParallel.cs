@@ -59,8 +59,7 @@ namespace norveRio {
 		}
 
 		/// <summary>
-		/// Hands out values from beginIndex on, but stops while index + 1 is below endIndex, so
-		/// endIndex - 1 is never passed to body.
+		/// Hands out every value from beginIndex to endIndex - 1 once; an empty range runs none.
 		/// </summary>
 		public static void forEach(int beginIndex, int endIndex, int maxDegreeOfParallelism, Action<int> body, bool isBackground = false) {
 			int index = beginIndex;
@@ -68,9 +67,7 @@ namespace norveRio {
 			while (threads.Count < maxDegreeOfParallelism) {
 				int firstValue;
 				lock (threads) {
-					// If beginIndex + 1 is already at or past endIndex this test never fires while
-					// index grows.
-					if (index + 1 == endIndex) {
+					if (index >= endIndex) {
 						break;
 					}
 
@@ -85,7 +82,7 @@ namespace norveRio {
 						} catch (Exception) { }
 
 						lock (threads) {
-							if (index + 1 == endIndex) {
+							if (index >= endIndex) {
 								break;
 							}
 

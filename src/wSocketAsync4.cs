@@ -194,8 +194,8 @@ namespace norveRio {
 
 		public void beginSendTo(IPEndPoint ipEndPoint, byte[] buffer, int offset = 0, int length = -1) {
 			try {
-				// A length of -1 uses buffer.Length without subtracting offset, unlike beginSend.
-				socket.BeginSendTo(buffer, offset, length == -1 ? buffer.Length : length, SocketFlags.None, ipEndPoint, (IAsyncResult asyncResult) => {
+				// A length of -1 sends the rest of the buffer from offset, as beginSend does.
+				socket.BeginSendTo(buffer, offset, length == -1 ? buffer.Length - offset : length, SocketFlags.None, ipEndPoint, (IAsyncResult asyncResult) => {
 					udpCommonCallback(asyncResult, ECallbackType.SendTo);
 				}, ipEndPoint);
 			}
