@@ -38,7 +38,7 @@ public class ToolsTests {
 	}
 
 	[Fact]
-	public void pendingCounterLockAndWaitZero() {
+	public async Task pendingCounterLockAndWaitZero() {
 		var counter = new wPendingCounter();
 		Assert.True(counter.increase(3));
 		Assert.Equal(2, counter.decrease());
@@ -49,7 +49,7 @@ public class ToolsTests {
 		counter.waitZeroCount(true);
 		Assert.Equal(0, counter.getCount());
 		Assert.True(counter.isLockedAndZero());
-		Task.WaitAll(others);
+		await Task.WhenAll(others);
 	}
 
 	[Fact]
@@ -65,13 +65,13 @@ public class ToolsTests {
 	}
 
 	[Fact]
-	public void parallelForEachOverRangeRunsEachIndexOnce() {
+	public async Task parallelForEachOverRangeRunsEachIndexOnce() {
 		int[] counts = new int[12];
 		wParallel.forEach(0, 10, 3, i => Interlocked.Increment(ref counts[i]));
 		Assert.Equal(Enumerable.Repeat(1, 10).Concat(new[] { 0, 0 }), counts);
 		int runs = 0;
 		var empty = Task.Run(() => wParallel.forEach(5, 5, 2, i => Interlocked.Increment(ref runs), true));
-		Assert.True(empty.Wait(2000));
+		Assert.Same(empty, await Task.WhenAny(empty, Task.Delay(2000)));
 		Assert.Equal(0, runs);
 	}
 
