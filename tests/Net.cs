@@ -67,8 +67,8 @@ public class RawHttp : IDisposable {
 	public bool isClosed() {
 		try {
 			return stream.Read(new byte[1], 0, 1) == 0;
-		} catch (IOException) {
-			return true;
+		} catch (IOException e) when ((e.InnerException as SocketException)?.SocketErrorCode == SocketError.ConnectionReset) {
+			return true; // a time-out is no close, and throws on
 		}
 	}
 
@@ -78,8 +78,8 @@ public class RawHttp : IDisposable {
 }
 
 public static class Wait {
-	public static bool until(Func<bool> condition, int milliseconds = 10000) {
-		for (int i = 0; i < milliseconds / 20; i++) {
+	public static bool until(Func<bool> condition) {
+		for (int i = 0; i < 500; i++) {
 			if (condition()) return true;
 			Thread.Sleep(20);
 		}
