@@ -31,13 +31,16 @@ namespace norveRio {
 			try {
 				// The writer thread is created on the first log call and sets itself back to null
 				// on exit, so logging after flush starts a new one.
-				if (thread == null) {
-					isFlushing = false;
-					thread = new Thread(run) {
-						IsBackground = true,
-						Name = "wLogger (" + logFileName + ")"
-					};
-					thread.Start();
+				// The lock lets callers that come at once start only one.
+				lock (logQueue) {
+					if (thread == null) {
+						isFlushing = false;
+						thread = new Thread(run) {
+							IsBackground = true,
+							Name = "wLogger (" + logFileName + ")"
+						};
+						thread.Start();
+					}
 				}
 
 				logQueue.Enqueue(new LogData {

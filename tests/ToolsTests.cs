@@ -38,6 +38,22 @@ public class ToolsTests {
 	}
 
 	[Fact]
+	public async Task loggerFirstCallsTogetherStartOneWriter() {
+		for (int round = 0; round < 30; round++) {
+			string dir = Path.Combine(Path.GetTempPath(), "log" + Guid.NewGuid().ToString("N")) + "/";
+			var logger = new wLogger("app", dir, true);
+			var barrier = new Barrier(8);
+			var threads = Enumerable.Range(0, 8).Select(i => new Thread(() => { barrier.SignalAndWait(); for (int k = 0; k < 8; k++) logger.log("message " + i + "." + k); })).ToArray();
+			foreach (Thread thread in threads) thread.Start();
+			foreach (Thread thread in threads) thread.Join();
+			var flush = Task.Run(() => logger.flush());
+			Assert.Same(flush, await Task.WhenAny(flush, Task.Delay(5000)));
+			string text = File.ReadAllText(dir + "app");
+			Assert.All(Enumerable.Range(0, 64), n => Assert.Contains("  message " + n / 8 + "." + n % 8 + "\r\n", text));
+		}
+	}
+
+	[Fact]
 	public async Task pendingCounterLockAndWaitZero() {
 		var counter = new wPendingCounter();
 		Assert.True(counter.increase(3));
