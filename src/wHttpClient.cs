@@ -179,37 +179,37 @@ namespace norveRio
                     if (context.networkCredential != null) { handler.Credentials = context.networkCredential; }
                     {
                         handler.AllowAutoRedirect = context.autoRedirect;
-                        if (handler.SupportsAutomaticDecompression) { handler.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate; }
+                        if (context.autoDecompression && handler.SupportsAutomaticDecompression) { handler.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate; }
                         bool hasProgress = context.progressCallbackInterval != 0 && context.progressCallback != null;
                         // With progress reporting the transfer can be long. The request timeout is
                         // then replaced by a fixed hour, and the caller can stop the transfer by
                         // returning false from the callback.
                         using (var httpClient = new HttpClient(handler) { Timeout = hasProgress ? TimeSpan.FromHours(1) : TimeSpan.FromMilliseconds(context.requestTimeout) })
                         {
-                            if (handler.SupportsAutomaticDecompression) { httpClient.DefaultRequestHeaders.TryAddWithoutValidation("Accept-Encoding", "gzip, deflate"); }
+                            if (context.autoDecompression && handler.SupportsAutomaticDecompression) { httpClient.DefaultRequestHeaders.TryAddWithoutValidation("Accept-Encoding", "gzip, deflate"); }
                             if (context.requestUserAgent != null) { httpClient.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", context.requestUserAgent); }
                             if (context.requestHeaderMap != null) { foreach (var pair in context.requestHeaderMap) { httpClient.DefaultRequestHeaders.TryAddWithoutValidation(pair.Key, pair.Value); } }
                             httpClient.DefaultRequestHeaders.ExpectContinue = context.requestExpectContinue;
                             HttpResponseMessage response;
                             // ResponseHeadersRead returns as soon as headers arrive, so the body
                             // can be streamed to a file with progress.
-                            if (context.requestContent == null) { response = await httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead); }
+                            if (context.requestContent == null) { response = await httpClient.SendAsync(new HttpRequestMessage(new HttpMethod(context.requestMethod ?? "GET"), url), HttpCompletionOption.ResponseHeadersRead); }
                             else if (context.requestContent is string)
                             {
                                 var stringContent = new StringContent((string)context.requestContent, Encoding.UTF8, "application/x-www-form-urlencoded");
                                 // The default Content-Type is removed first because Add does not
                                 // replace an existing value.
                                 if (context.requestContentType != null) { stringContent.Headers.Remove("Content-Type"); stringContent.Headers.Add("Content-Type", context.requestContentType); }
-                                response = await httpClient.PostAsync(url, stringContent);
+                                response = await httpClient.SendAsync(new HttpRequestMessage(new HttpMethod(context.requestMethod ?? "POST"), url) { Content = stringContent });
                             }
                             else if (context.requestContent is byte[])
                             {
                                 var byteArrayContent = new ByteArrayContent((byte[])context.requestContent);
                                 byteArrayContent.Headers.Remove("Content-Type");
                                 byteArrayContent.Headers.Add("Content-Type", context.requestContentType ?? "application/octet-stream");
-                                response = await httpClient.PostAsync(url, byteArrayContent);
+                                response = await httpClient.SendAsync(new HttpRequestMessage(new HttpMethod(context.requestMethod ?? "POST"), url) { Content = byteArrayContent });
                             }
-                            else { response = await httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead); }
+                            else { response = await httpClient.SendAsync(new HttpRequestMessage(new HttpMethod(context.requestMethod ?? "GET"), url), HttpCompletionOption.ResponseHeadersRead); }
                             using (response)
                             {
                                 context.responseStatusCode = response.StatusCode;
@@ -403,7 +403,7 @@ namespace norveRio
                                                 // bytes and the search for '\r' skips those first 2.
                                                 // If the line is not complete yet, the bytes go back
                                                 // into memoryStream and more are read.
-                                                if (readSize < (chunkedNextHex ? 5 : 3) || (tmpPos = (tmpData = Encoding.UTF8.GetString(buffer, 0, readSize < 32 ? readSize : 32)).IndexOf('\r', chunkedNextHex ? 2 : 0)) == -1)
+                                                if (readSize < (chunkedNextHex ? 5 : 3) || (tmpPos = (tmpData = Encoding.UTF8.GetString(buffer, 0, readSize < 32 ? readSize : 32)).IndexOf('\r', chunkedNextHex ? 2 : 0)) == -1 || tmpPos + 2 > tmpData.Length)
                                                 {
                                                     memoryStream.Write(buffer, 0, readSize);
                                                     readMore = true;
@@ -425,10 +425,13 @@ namespace norveRio
                                             remainSize = chunkedSize - chunkedReceived;
                                             // Bytes past the end of the current chunk belong to
                                             // the next size line. They are pushed back into
-                                            // memoryStream for the next pass.
+                                            // memoryStream, ahead of the later bytes it still
+                                            // holds, for the next pass.
                                             if (readSize > remainSize)
                                             {
+                                                memoryStream.SetLength(0);
                                                 memoryStream.Write(buffer, (int)remainSize, readSize - (int)remainSize);
+                                                memoryStream.Write(newBuffer, 0, recvSize);
                                                 readSize = (int)remainSize;
                                             }
                                             chunkedReceived += readSize;
@@ -457,7 +460,7 @@ namespace norveRio
                                         {
                                             if (downloadFileStream != null) { downloadFileStream.Write(buffer, 0, readSize); } else { contentMemoryStreamDecoded.Write(buffer, 0, readSize); }
                                         }
-                                        if (context.progressCallbackInterval != 0 && context.progressCallback != null && wStatic.isFirstOrElapsed(ref elapsedFirst, wStatic.getTimer, context.progressCallbackInterval)) { context.progressCallback(context, contentMemoryStreamDecoded.Length, contentLength); }
+                                        if (context.progressCallbackInterval != 0 && context.progressCallback != null && wStatic.isFirstOrElapsed(ref elapsedFirst, wStatic.getTimer, context.progressCallbackInterval)) { if (!context.progressCallback(context, recvBytes, chunked ? default(long?) : contentLength)) { return; } }
                                     }
                                     context.responseContentBytes = contentMemoryStreamDecoded.ToArray();
                                 }
@@ -465,14 +468,15 @@ namespace norveRio
                             context.responseStatusCode = statusCode;
                             context.responseHeaderMapW = headerMap;
                             // Only 302 is followed here. The method, body and content type are
-                            // dropped so the next pass sends a plain GET to the Location value.
+                            // dropped so the next pass sends a plain GET to the Location value,
+                            // which may be relative to the current URL.
                             if (context.autoRedirect == true && context.responseStatusCode == HttpStatusCode.Found && context.responseHeaderMapW.TryGetValue("location", out string locationValue))
                             {
                                 // These request fields are cleared on the caller's context, so
                                 // after a redirect the context no longer holds the original POST.
                                 context.requestMethod = null; context.requestContent = null; context.requestContentType = null;
                                 context.clearResponse();
-                                url = locationValue;
+                                url = new Uri(new Uri(url), locationValue).AbsoluteUri;
                                 continue;
                             }
                         }
