@@ -275,7 +275,7 @@ namespace norveRio
                     }
                 }
             }
-            if (requestHeaderString == null) return true;
+            if (requestHeaderString == null) return this.recvStream.Length < this.recvBufferSize;
 
             bool isFirstLine = true;
             foreach (string line in requestHeaderString.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
@@ -319,7 +319,7 @@ namespace norveRio
                 string upgradeString;
                 if (
                     this.httpContext.requestHeaderMap.TryGetValue("connection", out connectionString) &&
-                    connectionString.Equals("Upgrade", StringComparison.InvariantCultureIgnoreCase) &&
+                    connectionString.Split(',').Any(token => token.Trim().Equals("Upgrade", StringComparison.InvariantCultureIgnoreCase)) &&
                     this.httpContext.requestHeaderMap.TryGetValue("upgrade", out upgradeString) &&
                     upgradeString.Equals("WebSocket", StringComparison.InvariantCultureIgnoreCase)
                     )
@@ -412,6 +412,7 @@ namespace norveRio
                     }
                     catch (Exception exception)
                     {
+                        wStatic.log(exception);
                         return false;
                     }
                 }
@@ -447,7 +448,7 @@ namespace norveRio
 
                 foreach (KeyValuePair<string, string> pair in this.httpContext.responseHeaderMap)
                 {
-                    responseStringBuilder.AppendFormat(pair.Key + ": " + pair.Value + "\r\n");
+                    responseStringBuilder.Append(pair.Key + ": " + pair.Value + "\r\n");
                 }
 
                 if (!this.httpContext.responseHeaderMap.ContainsKey("Content-Length"))
@@ -478,7 +479,7 @@ namespace norveRio
             {
                 this.postShutdownSend();
             }
-            this.init();
+            if (!this.init()) this.close(false);
         }
 
         public bool receiveWebSocket()
@@ -522,6 +523,7 @@ namespace norveRio
                         }
                         catch (Exception exception)
                         {
+                            wStatic.log(exception);
                             return false;
                         }
                     }

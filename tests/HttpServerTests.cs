@@ -67,6 +67,14 @@ public class HttpServerTests {
 	}
 
 	[Fact]
+	public void headerLongerThanTheReceiveBufferClosesTheConnection() {
+		using (var http = new RawHttp(startEchoServer())) {
+			http.send("GET /x HTTP/1.1\r\nHost: h\r\nX-Long: " + new string('x', 5000) + "\r\n\r\n");
+			Assert.True(http.isClosed());
+		}
+	}
+
+	[Fact]
 	public void parseErrorIsLoggedAndClosesTheConnection() {
 		using (var http = new RawHttp(startEchoServer())) {
 			http.send("GET /x HTTP/1.1\r\nHost: bad host\r\n\r\n");
@@ -95,7 +103,7 @@ public class HttpServerTests {
 	public void webSocketUpgradeEchoAndClose() {
 		using (var http = new RawHttp(startEchoServer())) {
 			const string key = "dGhlIHNhbXBsZSBub25jZQ==";
-			http.send("GET /ws HTTP/1.1\r\nHost: h\r\nConnection: Upgrade\r\nUpgrade: websocket\r\nSec-WebSocket-Key: " + key + "\r\n\r\n");
+			http.send("GET /ws HTTP/1.1\r\nHost: h\r\nConnection: keep-alive, Upgrade\r\nUpgrade: websocket\r\nSec-WebSocket-Key: " + key + "\r\n\r\n");
 			string header = http.readResponse(out byte[] body);
 			Assert.StartsWith("HTTP/1.1 101 ", header);
 			Assert.Contains("Sec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK+xOo=\r\n", header);
