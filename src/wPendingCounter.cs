@@ -32,7 +32,7 @@ namespace norveRio {
 			int pendingCount2 = Interlocked.Add(ref pendingCount, -count) & W_PENDING_COUNTER_COUNT;
 
 			// 대기
-			if (pendingCountZeroEventState == 3 && pendingCount2 == 0 && Interlocked.CompareExchange(ref pendingCountZeroEventState, 2, 3) != 0) {
+			if (pendingCountZeroEventState == 3 && Interlocked.CompareExchange(ref pendingCountZeroEventState, 2, 3) != 0) {
 				pendingCountZeroEvent.Set();
 			}
 
@@ -44,7 +44,7 @@ namespace norveRio {
 			int pendingCount2 = Interlocked.Decrement(ref pendingCount);
 
 			// 대기
-			if (pendingCountZeroEventState == 3 && (pendingCount2 & W_PENDING_COUNTER_COUNT) == 0 && Interlocked.CompareExchange(ref pendingCountZeroEventState, 2, 3) != 0) {
+			if (pendingCountZeroEventState == 3 && Interlocked.CompareExchange(ref pendingCountZeroEventState, 2, 3) != 0) {
 				pendingCountZeroEvent.Set();
 			}
 
@@ -62,7 +62,7 @@ namespace norveRio {
 			int pendingCount2 = (oldPendingCount - count) & W_PENDING_COUNTER_COUNT;
 
 			// 대기
-			if (pendingCountZeroEventState == 3 && pendingCount2 == 0 && Interlocked.CompareExchange(ref pendingCountZeroEventState, 2, 3) != 0) {
+			if (pendingCountZeroEventState == 3 && Interlocked.CompareExchange(ref pendingCountZeroEventState, 2, 3) != 0) {
 				pendingCountZeroEvent.Set();
 			}
 
@@ -120,8 +120,8 @@ namespace norveRio {
 			}
 
 			for (; ; ) {
-				// State 3 is set before the count is rechecked, so a decrease that reaches zero
-				// after the check still signals the event.
+				// State 3 is set before the count is rechecked, so any decrease after the check
+				// signals the event and the count is checked again.
 				Interlocked.Exchange(ref pendingCountZeroEventState, 3);
 
 				if (getCount() <= count) {

@@ -57,7 +57,11 @@ public class ToolsTests {
 	public async Task pendingCounterLockAndWaitZero() {
 		var counter = new wPendingCounter();
 		Assert.True(counter.increase(3));
-		Assert.Equal(2, counter.decrease());
+		// A wait for a count above zero returns once another thread brings it there.
+		var other = Task.Run(() => { Thread.Sleep(100); Assert.Equal(2, counter.decrease()); });
+		var waitTwo = Task.Run(() => counter.waitCountLessThanOrEqualTo(2));
+		Assert.Same(waitTwo, await Task.WhenAny(waitTwo, Task.Delay(5000)));
+		await other;
 		counter.lockIncrement();
 		Assert.False(counter.increase());
 		Assert.True(counter.isLocked());
