@@ -31,9 +31,8 @@ namespace norveRio {
 			}
 
 			try {
-				// Encoding.Default is the system ANSI code page; the text is then re-encoded as
-				// UTF-8 before parsing.
-				return deserializeJsonFromString<T>(File.ReadAllText(fileName, Encoding.Default));
+				// Read as UTF-8, as serializeJsonToFile writes it; a byte order mark still decides.
+				return deserializeJsonFromString<T>(File.ReadAllText(fileName, Encoding.UTF8));
 			} catch (Exception) {
 				return null;
 			}

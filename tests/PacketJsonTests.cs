@@ -68,6 +68,9 @@ public class PacketJsonTests {
 		string file = Path.GetTempFileName();
 		Assert.True(wJson.serializeJsonToFile(data, file));
 		Assert.Equal("n", wJson.deserializeJsonFromFile<Data>(file).name);
+		// A file from elsewhere: UTF-8 with no byte order mark.
+		File.WriteAllText(file, "{\"name\":\"caf\u00e9\"}", new UTF8Encoding(false));
+		Assert.Equal("caf\u00e9", wJson.deserializeJsonFromFile<Data>(file).name);
 	}
 
 	[Fact]
