@@ -250,7 +250,11 @@ namespace norveRio {
 					}
 
 					byte[] bytes = new byte[length];
-					fileStream.Read(bytes, 0, bytes.Length);
+					// A file cut short since its length was read has changed, and answers 410.
+					if (fileStream.Read(bytes, 0, bytes.Length) != bytes.Length) {
+						context.responseStatusCode = HttpStatusCode.Gone; // 410
+						return;
+					}
 
 					string lengthString;
 					// Optional length and hash query values let the requester reject a copy that
