@@ -31,7 +31,8 @@ namespace norveRio {
 			try {
 				// The writer thread is created on the first log call and sets itself back to null
 				// on exit, so logging after flush starts a new one.
-				// The lock lets callers that come at once start only one.
+				// The lock lets callers that come at once start only one, and a writer that is
+				// ending sees under it every message of a caller that still found it.
 				lock (logQueue) {
 					if (thread == null) {
 						isFlushing = false;
@@ -41,12 +42,12 @@ namespace norveRio {
 						};
 						thread.Start();
 					}
-				}
 
-				logQueue.Enqueue(new LogData {
-					time = DateTime.UtcNow.Ticks,
-					message = message,
-				});
+					logQueue.Enqueue(new LogData {
+						time = DateTime.UtcNow.Ticks,
+						message = message,
+					});
+				}
 				logQueueEvent.Set();
 			} catch (Exception) { }
 		}
@@ -137,9 +138,11 @@ namespace norveRio {
 
 				timer = wStatic.getTimer;
 
-			} while (!isFlushing);
-
-			thread = null;
+				// A flushed writer ends only when nothing is left queued.
+				lock (logQueue) {
+					if (isFlushing && logQueue.IsEmpty) thread = null;
+				}
+			} while (thread == Thread.CurrentThread);
 		}
 
 		/// <summary>
