@@ -289,7 +289,7 @@ namespace norveRio
                         var sb = new StringBuilder();
                         // Connection: close makes the server end the socket after one response, so
                         // the connection is never reused and a redirect opens a fresh one.
-                        sb.Append((context.requestMethod ?? (context.requestContent == null ? "GET" : "POST")) + " " + uri.PathAndQuery + " HTTP/1.1\r\nHost: " + uri.Host + "\r\nConnection: close\r\n");
+                        sb.Append((context.requestMethod ?? (context.requestContent == null ? "GET" : "POST")) + " " + uri.PathAndQuery + " HTTP/1.1\r\nHost: " + uri.Authority + "\r\nConnection: close\r\n");
                         if (context.autoDecompression) { sb.Append("Accept-Encoding: deflate\r\n"); }
                         if (context.requestUserAgent != null) { sb.Append("User-Agent: " + context.requestUserAgent + "\r\n"); }
                         if (context.requestContent != null)

@@ -13,7 +13,7 @@ public class HttpClientTests {
 	static readonly string big = string.Concat(Enumerable.Repeat("0123456789", 10000));
 
 	// /echo answers the method, content type and body; /missing is 404; /redirect is 302 to /echo,
-	// by a relative Location with ?relative=1.
+	// at the request's Host, or by a relative Location with ?relative=1.
 	static string startServer() {
 		int port = RawHttp.freePort();
 		new wHttpServerAsync3(context => {
@@ -27,7 +27,7 @@ public class HttpClientTests {
 					break;
 				case "/redirect":
 					context.responseStatusCode = HttpStatusCode.Found;
-					context.responseHeaderMap["Location"] = (context.queryMap.ContainsKey("relative") ? "" : "http://127.0.0.1:" + port) + "/echo";
+					context.responseHeaderMap["Location"] = (context.queryMap.ContainsKey("relative") ? "" : "http://" + context.requestHeaderMap["host"]) + "/echo";
 					break;
 				default:
 					context.responseStatusCode = HttpStatusCode.NotFound;
