@@ -295,9 +295,9 @@ namespace norveRio {
 					if(callbackQueue.Count == 0) {
 						break;
 					}
-					var t = callbackQueue.Peek();
-					asyncResult = t.Item1;
-					callbackType = t.Item2;
+					var entry = callbackQueue.Peek();
+					asyncResult = entry.Item1;
+					callbackType = entry.Item2;
 				}
 				// After cleanup has nulled the socket, remaining queued completions are skipped
 				// without being handled, though the loop still dequeues them.
@@ -473,9 +473,9 @@ namespace norveRio {
 						}
 						break;
 					case ECallbackType.ReceiveFrom:
-						var method = (Tuple<EndPoint, byte[]>) asyncResult.AsyncState;
-						EndPoint remoteEndPoint = method.Item1;
-						byte[] buffer = method.Item2;
+						var state = (Tuple<EndPoint, byte[]>) asyncResult.AsyncState;
+						EndPoint remoteEndPoint = state.Item1;
+						byte[] buffer = state.Item2;
 						try {
 							bytesTransferred = socket.EndReceiveFrom(asyncResult, ref remoteEndPoint);
 						}
