@@ -69,8 +69,8 @@ namespace norveRio
                 requestExpectContinue = default(bool?);
                 cookieContainer = default(CookieContainer);
                 // Both flags default to true, so clearing restores true rather than false.
-                autoDecompression = default(bool); autoDecompression = true;
-                autoRedirect = default(bool); autoRedirect = true;
+                autoDecompression = true;
+                autoRedirect = true;
                 downloadFileName = default(string);
                 passDownloadFileIfExists = default(bool);
                 progressCallbackInterval = default(int);
@@ -137,10 +137,9 @@ namespace norveRio
                     await request(url, context, mode);
                     context.completeCallback = completeCallback;
                     // Without a condition, only 200 OK counts as success for the domain attempt.
-                    bool flag = successStatusCodeCondition == null ? context.responseStatusCode == HttpStatusCode.OK : successStatusCodeCondition(context.responseStatusCode);
-                    var _completeCallback = context.completeCallback;
-                    if (_completeCallback != null) _completeCallback(context);
-                    return flag;
+                    bool isSuccess = successStatusCodeCondition == null ? context.responseStatusCode == HttpStatusCode.OK : successStatusCodeCondition(context.responseStatusCode);
+                    if (completeCallback != null) completeCallback(context);
+                    return isSuccess;
                 });
             }
             return context;
@@ -306,7 +305,7 @@ namespace norveRio
                         if (requestContent != null) { stream.Write(requestContent, 0, requestContent.Length); }
                         var contentLength = 0L; var chunked = false;
                         {
-                            string responseData; int split;
+                            string responseData; int headerEnd;
                             for (; ; )
                             {
                                 // Rescans the whole accumulated data from the start each time,
@@ -314,12 +313,12 @@ namespace norveRio
                                 memoryStream.Position = 0;
                                 var recvBytes = memoryStream.Read(buffer, 0, buffer.Length);
                                 responseData = Encoding.ASCII.GetString(buffer, 0, recvBytes);
-                                split = responseData.IndexOf("\r\n\r\n");
-                                if (split != -1) { responseData = responseData.Substring(0, split); break; }
+                                headerEnd = responseData.IndexOf("\r\n\r\n");
+                                if (headerEnd != -1) { responseData = responseData.Substring(0, headerEnd); break; }
                                 if (memoryStream.Length >= buffer.Length) { return; }
                                 // Reads only into the free part of the 4096-byte header window, so
                                 // the accumulated header can never exceed buffer.Length. A header
-                                // longer than that ends the request with no response at line 279.
+                                // longer than that ends the request above, with no response.
                                 var task = stream.ReadAsync(buffer, 0, buffer.Length - (int)memoryStream.Length);
                                 var taskDelay = Task.Delay(context.requestTimeout); if (Task.WhenAny(task, taskDelay).Result == taskDelay) { return; }
                                 recvBytes = task.Result;
@@ -331,7 +330,7 @@ namespace norveRio
                             // are moved to the front of memoryStream, which from here on holds
                             // received but unconsumed bytes. newBuffer is 16384 bytes, four times
                             // the buffer, so it can hold any such leftover.
-                            memoryStream.Position = split + 4; {
+                            memoryStream.Position = headerEnd + 4; {
                                 var recvBytes = memoryStream.Read(newBuffer, 0, newBuffer.Length);
                                 memoryStream.SetLength(0);
                                 memoryStream.Write(newBuffer, 0, recvBytes);
@@ -341,10 +340,10 @@ namespace norveRio
                                 {
                                     string line;
                                     if ((line = stringReader.ReadLine()) == null) { return; }
-                                    string[] split2;
-                                    if ((split2 = line.Split(' ')).Length < 2) { return; }
-                                    if (!split2[0].StartsWith("HTTP/")) { return; }
-                                    statusCode = (HttpStatusCode)int.Parse(split2[1]);
+                                    string[] statusLineParts;
+                                    if ((statusLineParts = line.Split(' ')).Length < 2) { return; }
+                                    if (!statusLineParts[0].StartsWith("HTTP/")) { return; }
+                                    statusCode = (HttpStatusCode)int.Parse(statusLineParts[1]);
                                     while (!string.IsNullOrWhiteSpace(line = stringReader.ReadLine()))
                                     {
                                         int sep;
@@ -396,30 +395,30 @@ namespace norveRio
                                         {
                                             if (chunkedSize == 0)
                                             {
-                                                string tmpData; int tmpPos;
+                                                string sizeLineText; int sizeLineEnd;
                                                 // The first size line needs at least "0\r\n", 3
                                                 // bytes. Later size lines still begin with the CRLF
                                                 // that closed the previous chunk, so they need 5
                                                 // bytes and the search for '\r' skips those first 2.
                                                 // If the line is not complete yet, the bytes go back
                                                 // into memoryStream and more are read.
-                                                if (readSize < (chunkedNextHex ? 5 : 3) || (tmpPos = (tmpData = Encoding.UTF8.GetString(buffer, 0, readSize < 32 ? readSize : 32)).IndexOf('\r', chunkedNextHex ? 2 : 0)) == -1 || tmpPos + 2 > tmpData.Length)
+                                                if (readSize < (chunkedNextHex ? 5 : 3) || (sizeLineEnd = (sizeLineText = Encoding.UTF8.GetString(buffer, 0, readSize < 32 ? readSize : 32)).IndexOf('\r', chunkedNextHex ? 2 : 0)) == -1 || sizeLineEnd + 2 > sizeLineText.Length)
                                                 {
                                                     memoryStream.Write(buffer, 0, readSize);
                                                     readMore = true;
                                                     continue;
                                                 }
-                                                tmpPos += 2;
+                                                sizeLineEnd += 2;
                                                 // HexNumber allows leading and trailing white space,
                                                 // so the surrounding CRLFs parse along with the
                                                 // digits. For example "\r\n1a\r\n" gives 26. Chunk
                                                 // extensions after the size are not handled.
-                                                chunkedSize = int.Parse(tmpData.Substring(0, tmpPos), System.Globalization.NumberStyles.HexNumber);
+                                                chunkedSize = int.Parse(sizeLineText.Substring(0, sizeLineEnd), System.Globalization.NumberStyles.HexNumber);
                                                 if (chunkedSize == 0) { break; }
                                                 // Drops the size line so the buffer starts at the
                                                 // chunk data.
-                                                Array.Copy(buffer, tmpPos, buffer, 0, readSize - tmpPos);
-                                                readSize -= tmpPos;
+                                                Array.Copy(buffer, sizeLineEnd, buffer, 0, readSize - sizeLineEnd);
+                                                readSize -= sizeLineEnd;
                                                 if (readSize == 0) { continue; }
                                             }
                                             remainSize = chunkedSize - chunkedReceived;
@@ -470,7 +469,7 @@ namespace norveRio
                             // Only 302 is followed here. The method, body and content type are
                             // dropped so the next pass sends a plain GET to the Location value,
                             // which may be relative to the current URL.
-                            if (context.autoRedirect == true && context.responseStatusCode == HttpStatusCode.Found && context.responseHeaderMapW.TryGetValue("location", out string locationValue))
+                            if (context.autoRedirect && context.responseStatusCode == HttpStatusCode.Found && context.responseHeaderMapW.TryGetValue("location", out string locationValue))
                             {
                                 // These request fields are cleared on the caller's context, so
                                 // after a redirect the context no longer holds the original POST.
