@@ -368,7 +368,7 @@ namespace norveRio
         }
         public bool receiveRequestContent()
         {
-            if (this.recvStream.Length < (long?)this.httpContext.requestContentLength)
+            if (this.recvStream.Length < this.httpContext.requestContentLength)
             {
                 return true;
             }
@@ -453,7 +453,7 @@ namespace norveRio
 
                 if (!this.httpContext.responseHeaderMap.ContainsKey("Content-Length"))
                 {
-                    responseStringBuilder.AppendFormat(string.Format("Content-Length: {0}\r\n", this.httpContext.responseContentBytes == null ? 0 : this.httpContext.responseContentBytes.Length));
+                    responseStringBuilder.Append(string.Format("Content-Length: {0}\r\n", this.httpContext.responseContentBytes == null ? 0 : this.httpContext.responseContentBytes.Length));
                 }
 
                 responseStringBuilder.Append("\r\n");
