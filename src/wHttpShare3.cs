@@ -113,12 +113,12 @@ namespace norveRio {
 										if (networkInterface.OperationalStatus != OperationalStatus.Up)
 											continue;
 
-										IPInterfaceProperties iPInterfaceProperties = networkInterface.GetIPProperties();
+										IPInterfaceProperties ipInterfaceProperties = networkInterface.GetIPProperties();
 
-										if (iPInterfaceProperties.UnicastAddresses == null)
+										if (ipInterfaceProperties.UnicastAddresses == null)
 											continue;
 
-										foreach (UnicastIPAddressInformation unicastIPAddressInformation in iPInterfaceProperties.UnicastAddresses) {
+										foreach (UnicastIPAddressInformation unicastIPAddressInformation in ipInterfaceProperties.UnicastAddresses) {
 											if (unicastIPAddressInformation.Address != null && unicastIPAddressInformation.Address.AddressFamily == AddressFamily.InterNetwork &&
 												unicastIPAddressInformation.IPv4Mask != null && unicastIPAddressInformation.IPv4Mask.AddressFamily == AddressFamily.InterNetwork) {
 
@@ -385,14 +385,14 @@ namespace norveRio {
 								}
 							}
 
-							using (wPacket2 c = new wPacket2(packetSign, 3, (byte)PacketId.Found)) {
-								c.writeStringUShortLength(pathAndQuery);
+							using (wPacket2 foundPacket = new wPacket2(packetSign, 3, (byte)PacketId.Found)) {
+								foundPacket.writeStringUShortLength(pathAndQuery);
 								// Echoes the request values unchanged, because the requester
 								// accepts only an exact match.
-								c.writeLong(length);
-								c.writeStringByteLength(hash);
+								foundPacket.writeLong(length);
+								foundPacket.writeStringByteLength(hash);
 
-								beginSendTo(context.remoteEndPoint, c.getBytes(), 0, -1, null);
+								beginSendTo(context.remoteEndPoint, foundPacket.getBytes(), 0, -1, null);
 							}
 						}
 					}
