@@ -56,17 +56,17 @@ namespace norveRio {
 			logException(exception, additionalMessage);
 		}
 
-		public void logException(Exception exception1, string additionalMessage = null) {
-			if (exception1 is AggregateException) {
-				foreach (Exception exception2 in ((AggregateException)exception1).Flatten().InnerExceptions) {
-					string message = string.Format("0x{0} {1} {2}\r\n{3}", exception2.HResult.ToString("X8"),
-						exception2.GetType().ToString(), exception2.Message, exception2.StackTrace); // AggregateException 에는 추가메세지가 붙지않음
+		public void logException(Exception exception, string additionalMessage = null) {
+			if (exception is AggregateException) {
+				foreach (Exception innerException in ((AggregateException)exception).Flatten().InnerExceptions) {
+					string message = string.Format("0x{0} {1} {2}\r\n{3}", innerException.HResult.ToString("X8"),
+						innerException.GetType().ToString(), innerException.Message, innerException.StackTrace); // AggregateException 에는 추가메세지가 붙지않음
 
 					log(message);
 				}
 			} else {
-				string message = string.Format("0x{0} {1} {2}{3}\r\n{4}", exception1.HResult.ToString("X8"),
-					exception1.GetType().ToString(), exception1.Message, additionalMessage == null ? "" : " " + additionalMessage, exception1.StackTrace);
+				string message = string.Format("0x{0} {1} {2}{3}\r\n{4}", exception.HResult.ToString("X8"),
+					exception.GetType().ToString(), exception.Message, additionalMessage == null ? "" : " " + additionalMessage, exception.StackTrace);
 
 				log(message);
 			}

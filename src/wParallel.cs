@@ -27,11 +27,11 @@ namespace norveRio {
 
 				Thread thread = new Thread(arg => {
 					Tuple<int, TSource> tuple = (Tuple<int, TSource>)arg;
-					int index2 = tuple.Item1;
-					TSource firstSource2 = tuple.Item2;
+					int currentIndex = tuple.Item1;
+					TSource currentSource = tuple.Item2;
 					while (true) {
 						try {
-							body(index2, firstSource2);
+							body(currentIndex, currentSource);
 						} catch (Exception) { }
 
 						lock (sourceEnumerator) {
@@ -39,8 +39,8 @@ namespace norveRio {
 								break;
 							}
 
-							index2 = index++;
-							firstSource2 = sourceEnumerator.Current;
+							currentIndex = index++;
+							currentSource = sourceEnumerator.Current;
 						}
 					}
 				}) {
@@ -75,10 +75,10 @@ namespace norveRio {
 				}
 
 				Thread thread = new Thread(arg => {
-					int firstValue2 = (int)arg;
+					int currentValue = (int)arg;
 					while (true) {
 						try {
-							body(firstValue2);
+							body(currentValue);
 						} catch (Exception) { }
 
 						lock (threads) {
@@ -86,7 +86,7 @@ namespace norveRio {
 								break;
 							}
 
-							firstValue2 = index++;
+							currentValue = index++;
 						}
 					}
 				}) {

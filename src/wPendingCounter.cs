@@ -29,19 +29,19 @@ namespace norveRio {
 
 		// 감소된 이후에 남은 대기중인 갯수를 리턴한다.
 		public int decrease(int count = 1) {
-			int pendingCount2 = Interlocked.Add(ref pendingCount, -count) & W_PENDING_COUNTER_COUNT;
+			int newPendingCount = Interlocked.Add(ref pendingCount, -count) & W_PENDING_COUNTER_COUNT;
 
 			// 대기
 			if (pendingCountZeroEventState == 3 && Interlocked.CompareExchange(ref pendingCountZeroEventState, 2, 3) != 0) {
 				pendingCountZeroEvent.Set();
 			}
 
-			return pendingCount2;
+			return newPendingCount;
 		}
 
 		// locked & 0 일때만 true 를 반환
 		public bool decreaseAndIsLockedAndZero() {
-			int pendingCount2 = Interlocked.Decrement(ref pendingCount);
+			int newPendingCount = Interlocked.Decrement(ref pendingCount);
 
 			// 대기
 			if (pendingCountZeroEventState == 3 && Interlocked.CompareExchange(ref pendingCountZeroEventState, 2, 3) != 0) {
@@ -49,7 +49,7 @@ namespace norveRio {
 			}
 
 			// True only for the caller whose decrement leaves the lock set and the count at zero.
-			return pendingCount2 == W_PENDING_COUNTER_IS_LOCKED;
+			return newPendingCount == W_PENDING_COUNTER_IS_LOCKED;
 		}
 
 		// Lock 을 건다
@@ -59,14 +59,14 @@ namespace norveRio {
 				oldPendingCount = pendingCount;
 			} while (Interlocked.CompareExchange(ref pendingCount, W_PENDING_COUNTER_IS_LOCKED | (oldPendingCount - count), oldPendingCount) != oldPendingCount);
 
-			int pendingCount2 = (oldPendingCount - count) & W_PENDING_COUNTER_COUNT;
+			int newPendingCount = (oldPendingCount - count) & W_PENDING_COUNTER_COUNT;
 
 			// 대기
 			if (pendingCountZeroEventState == 3 && Interlocked.CompareExchange(ref pendingCountZeroEventState, 2, 3) != 0) {
 				pendingCountZeroEvent.Set();
 			}
 
-			return pendingCount2;
+			return newPendingCount;
 		}
 
 		public int getCount() {
