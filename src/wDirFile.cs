@@ -111,8 +111,8 @@ namespace norveRio {
 					if (moveOnException) {
 						// The suffix is the current tick count modulo 0x10000 in hex, e.g. ticks
 						// ending in 0x1A2B give "path.1A2B", so repeated moves rarely collide.
-						string path2 = path + "." + (DateTime.Now.Ticks % 0x10000).ToString("X");
-						if (MoveFile(path, path2)) return;
+						string movedPath = path + "." + (DateTime.Now.Ticks % 0x10000).ToString("X");
+						if (MoveFile(path, movedPath)) return;
 					}
 					if (!ignoreException) throw new Exception("Failed to delete a directory. " + directoryPath);
 				}
@@ -129,8 +129,8 @@ namespace norveRio {
 			// A locked file can often still be renamed, so moving it aside frees the name for a
 			// replacement.
 			if (moveOnException) {
-				string fileNameUNC2 = fileNameUNC + "." + (DateTime.Now.Ticks % 0x10000).ToString("X");
-				if (MoveFile(fileNameUNC, fileNameUNC2)) return;
+				string movedFileNameUNC = fileNameUNC + "." + (DateTime.Now.Ticks % 0x10000).ToString("X");
+				if (MoveFile(fileNameUNC, movedFileNameUNC)) return;
 			}
 			if (!ignoreException) throw new Exception("Failed to delete a file. " + fileName);
 		}
@@ -154,7 +154,7 @@ namespace norveRio {
 				foreach (var file in srcDir.GetFiles()) {
 					string dstFilePath = Path.Combine(dstPath, file.Name);
 					var timer = wStatic.getTimer;
-					var moveOnException2 = false;
+					var isMoveTried = false;
 					// Retries the copy every 100 ms until tryTimer milliseconds pass, then moves
 					// the locked target aside once and tries again; after that the file is
 					// skipped.
@@ -168,11 +168,11 @@ namespace norveRio {
 							wStatic.log(string.Format("0x{0} {1} {2}", ex.HResult.ToString("X8"), ex.GetType(), ex.Message));
 							if ((int)(wStatic.getTimer - timer) >= tryTimer) {
 								wStatic.log("Failed to replace a file. " + dstFilePath);
-								if (moveOnException && !moveOnException2) {
-									moveOnException2 = true;
-									string dstFilePath2 = dstFilePath + "." + (DateTime.Now.Ticks % 0x10000).ToString("X");
-									if (MoveFile(dstFilePath, dstFilePath2)) {
-										wStatic.log("Moved a file from " + dstFilePath + " to " + dstFilePath2);
+								if (moveOnException && !isMoveTried) {
+									isMoveTried = true;
+									string movedFilePath = dstFilePath + "." + (DateTime.Now.Ticks % 0x10000).ToString("X");
+									if (MoveFile(dstFilePath, movedFilePath)) {
+										wStatic.log("Moved a file from " + dstFilePath + " to " + movedFilePath);
 										continue;
 									}
 								}
@@ -244,11 +244,10 @@ namespace norveRio {
 				if (handle == IntPtr.Zero) {
 					StringBuilder sb = new StringBuilder(32768);
 					GetFullPathName(path, sb.Capacity, sb, IntPtr.Zero);
-					var path2 = sb.ToString();
-					current = new WIN32_FIND_DATA();
+					var fullPath = sb.ToString();
 					// The full path is resolved first because the \\?\ prefix turns off the usual
 					// relative-path handling.
-					handle = FindFirstFile((path2.StartsWith(@"\\") ? path2 : @"\\?\" + path2) + pattern, current);
+					handle = FindFirstFile((fullPath.StartsWith(@"\\") ? fullPath : @"\\?\" + fullPath) + pattern, current);
 					if (handle.ToInt64() == -1L) {
 						int error = Marshal.GetLastWin32Error();
 						// Error 2 (nothing matches) gives an empty sequence; other errors throw

@@ -77,9 +77,9 @@ namespace norveRio {
 		public bool refresh() {
 			// GetFileAttributesEx reads the attributes without opening the file, so it still works
 			// on a file that is locked.
-			bool b = GetFileAttributesEx(fileName.StartsWith(@"\\") ? fileName : @"\\?\" + fileName, GET_FILEEX_INFO_LEVELS.GetFileExInfoStandard, out var data);
-			fileAttributeData = b ? new Nullable<WIN32_FILE_ATTRIBUTE_DATA>(data) : null;
-			return b;
+			bool found = GetFileAttributesEx(fileName.StartsWith(@"\\") ? fileName : @"\\?\" + fileName, GET_FILEEX_INFO_LEVELS.GetFileExInfoStandard, out var data);
+			fileAttributeData = found ? new Nullable<WIN32_FILE_ATTRIBUTE_DATA>(data) : null;
+			return found;
 		}
 
 		public DateTime lastAccessTime {
@@ -110,7 +110,7 @@ namespace norveRio {
 		IntPtr createFileForSetFileTime(string fileName) {
 			// Only FILE_WRITE_ATTRIBUTES access is asked for, and sharing all modes lets the times
 			// be set while others hold the file open.
-			return CreateFileW(fileName.StartsWith(@"\\") ? fileName : @"\\?\" + fileName, FILE_WRITE_ATTRIBUTES, FileShare.Read | FileShare.Write | FileShare.Delete, IntPtr.Zero, FileMode.Open, (uint)(existsAndIsDirectory ? FILE_FLAG_BACKUP_SEMANTICS : 0), IntPtr.Zero);
+			return CreateFileW(fileName.StartsWith(@"\\") ? fileName : @"\\?\" + fileName, FILE_WRITE_ATTRIBUTES, FileShare.Read | FileShare.Write | FileShare.Delete, IntPtr.Zero, FileMode.Open, existsAndIsDirectory ? FILE_FLAG_BACKUP_SEMANTICS : 0, IntPtr.Zero);
 		}
 
 		void setFileCreationTime(string fileName, long creationTime) {
